@@ -14,8 +14,10 @@ namespace StreamRelayInstaller;
 /// 已是最新版则只补回快捷方式与开机自启。
 internal static class Program
 {
+    // RELAY_UPDATES_URL, when set, points the installer at another update server.
+    private static readonly string UpdateBase = (Environment.GetEnvironmentVariable("RELAY_UPDATES_URL") ?? "https://relay-updates.example").TrimEnd('/') + "/";
     private static readonly string[] ManifestUrls =
-    { "https://relay-updates.example/relay/update.json" };
+    { UpdateBase + "relay/update.json" };
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
 
     private static string InstallDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "接流服务器");
@@ -213,7 +215,7 @@ internal static class Program
         s.CopyTo(fs);
     }
 
-    private static string ResolveUrl(string u) => u.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || u.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? u : "https://relay-updates.example/" + u.TrimStart('/');
+    private static string ResolveUrl(string u) => u.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || u.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? u : UpdateBase + u.TrimStart('/');
 
     private static async Task<ManifestInfo?> FetchManifestAsync()
     {
