@@ -39,6 +39,15 @@ public sealed class InstallerTests : IDisposable
 
     private string InstallDir => Path.Combine(home, ".local/share/Programs/接流服务器");
     private string Installed(string name) => File.ReadAllText(Path.Combine(InstallDir, name));
+    private byte[] InstalledProgram() => File.ReadAllBytes(Path.Combine(InstallDir, "StreamRelay.exe"));
+    private string ArpValue(string name) => File.ReadAllText(Path.Combine(home, ArpKey, name));
+
+    /// <summary>先正常安装该版本，作为升级、失败与卸载的起点。</summary>
+    private void InstallFirst(string version)
+    {
+        Publish(version);
+        Assert.Equal(0, Run("--silent").Code);
+    }
 
     /// <summary>发布该版本的清单与主程序；md5 与 size 默认按主程序计算。</summary>
     private void Publish(string version, string? md5 = null, long? size = null, string? url = "relay/StreamRelay.exe")
@@ -92,16 +101,15 @@ public sealed class InstallerTests : IDisposable
 
         Assert.True(code == 0, output);
         Assert.Contains("✅ 安装完成：接流服务器 v1.0.0", output);
-        Assert.Equal(payload, File.ReadAllBytes(Path.Combine(InstallDir, "StreamRelay.exe")));
+        Assert.Equal(payload, InstalledProgram());
         Assert.Equal("1.0.0", Installed("version.txt"));
         Assert.Contains("rtmpAddress: :1935", Installed("mediamtx.yml"));
         Assert.Contains("1935", Installed("使用说明.txt"));
         Assert.True(File.Exists(Path.Combine(InstallDir, "mediamtx.exe")));
         Assert.True(File.Exists(Path.Combine(InstallDir, "卸载接流服务器.exe")));
 
-        string arp = Path.Combine(home, ArpKey);
-        Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(arp, "DisplayVersion")));
-        Assert.Equal($"\"{InstallDir}/卸载接流服务器.exe\" --uninstall", File.ReadAllText(Path.Combine(arp, "UninstallString")));
+        Assert.Equal("1.0.0", ArpValue("DisplayVersion"));
+        Assert.Equal($"\"{InstallDir}/卸载接流服务器.exe\" --uninstall", ArpValue("UninstallString"));
         Assert.Equal($"\"{InstallDir}/StreamRelay.exe\"", File.ReadAllText(Path.Combine(home, RunValue)));
     }
 
@@ -116,28 +124,27 @@ public sealed class InstallerTests : IDisposable
         Assert.Equal(0, code);
         Assert.Contains("已是最新版本 v1.2", output);
         Assert.Equal(0, downloads);
-        Assert.Equal("1.2", File.ReadAllText(Path.Combine(home, ArpKey, "DisplayVersion")));
+        Assert.Equal("1.2", ArpValue("DisplayVersion"));
 
         (code, output) = Run("--silent", "--force");
         Assert.True(code == 0, output);
         Assert.Equal(1, downloads);
-        Assert.Equal(payload, File.ReadAllBytes(Path.Combine(InstallDir, "StreamRelay.exe")));
+        Assert.Equal(payload, InstalledProgram());
         Assert.Equal("1.2.0", Installed("version.txt"));
     }
 
     [Fact]
     public void NewerVersionUpgradesTheInstalledProgram()
     {
-        Publish("1.0.0");
-        Assert.Equal(0, Run("--silent").Code);
+        InstallFirst("1.0.0");
         Publish("1.1.0");
 
         var (code, output) = Run("--silent");
         Assert.True(code == 0, output);
         Assert.Contains("发现新版本：v1.0.0 → v1.1.0", output);
-        Assert.Equal(payload, File.ReadAllBytes(Path.Combine(InstallDir, "StreamRelay.exe")));
+        Assert.Equal(payload, InstalledProgram());
         Assert.Equal("1.1.0", Installed("version.txt"));
-        Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(home, ArpKey, "DisplayVersion")));
+        Assert.Equal("1.1.0", ArpValue("DisplayVersion"));
     }
 
     [Theory]
@@ -148,8 +155,7 @@ public sealed class InstallerTests : IDisposable
     [InlineData("md5 mismatch", "MD5 校验失败")]
     public void FailedUpdateLeavesTheInstalledProgramAlone(string fault, string message)
     {
-        Publish("1.0.0");
-        Assert.Equal(0, Run("--silent").Code);
+        InstallFirst("1.0.0");
         byte[] installed = payload;
 
         Publish("2.0.0", url: fault == "manifest without url" ? "" : fault == "download not found" ? "relay/missing.exe" : "relay/StreamRelay.exe",
@@ -159,15 +165,14 @@ public sealed class InstallerTests : IDisposable
         var (code, output) = Run("--silent");
         Assert.Equal(1, code);
         Assert.Contains(message, output);
-        Assert.Equal(installed, File.ReadAllBytes(Path.Combine(InstallDir, "StreamRelay.exe")));
+        Assert.Equal(installed, InstalledProgram());
         Assert.Equal("1.0.0", Installed("version.txt"));
     }
 
     [Fact]
     public void UninstallRemovesTheFolderAndRegistryEntries()
     {
-        Publish("1.0.0");
-        Assert.Equal(0, Run("--silent").Code);
+        InstallFirst("1.0.0");
 
         var (code, output) = Run("--uninstall", "--silent");
         Assert.True(code == 0, output);
