@@ -125,6 +125,7 @@ internal static class Program
             var k = Console.ReadKey(true);
             if (k.Key != ConsoleKey.Y) { Line("已取消。"); Line("按任意键退出…"); Console.ReadKey(true); return 0; }
         }
+        if (!EnsureNotRunningAsync(silent).GetAwaiter().GetResult()) { Line("❌ 接流服务器正在运行且未能关闭，取消卸载。"); if (!silent) { Line("按任意键退出…"); Console.ReadKey(true); } return 3; }
         try
         {
             UnregisterAutostart();
@@ -135,14 +136,15 @@ internal static class Program
             Reg.DeleteTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\接流服务器");
             foreach (string f in Directory.GetFiles(InstallDir)) { try { File.Delete(f); } catch { } }
             try { Directory.Delete(InstallDir, true); } catch { }
-            if (Directory.Exists(InstallDir))
-            {
-                try { Process.Start(new ProcessStartInfo("cmd.exe") { Arguments = "/c ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + InstallDir + "\"", UseShellExecute = true, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden }); } catch { }
-            }
             Line("✅ 已卸载。");
         }
         catch (Exception ex) { Line("❌ 卸载失败：" + ex.Message); if (!silent) { Line("按任意键退出…"); Console.ReadKey(true); } return 1; }
         if (!silent) { Line("按任意键退出…"); Console.ReadKey(true); }
+        // Started only after the last key press, so the running uninstaller copy no longer holds the folder.
+        if (Directory.Exists(InstallDir))
+        {
+            try { Process.Start(new ProcessStartInfo("cmd.exe") { Arguments = "/c ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + InstallDir + "\"", UseShellExecute = true, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden }); } catch { }
+        }
         return 0;
     }
 

@@ -173,10 +173,15 @@ public sealed class InstallerTests : IDisposable
     public void UninstallRemovesTheFolderAndRegistryEntries()
     {
         InstallFirst("1.0.0");
+        // The autostarted program is running: a copy of sleep named StreamRelay.
+        string app = Path.Combine(home, "StreamRelay");
+        File.Copy("/bin/sleep", app);
+        using var running = Process.Start(app, "60");
 
         var (code, output) = Run("--uninstall", "--silent");
         Assert.True(code == 0, output);
         Assert.Contains("✅ 已卸载。", output);
+        Assert.True(running.HasExited);
         Assert.False(Directory.Exists(InstallDir));
         Assert.False(Directory.Exists(Path.Combine(home, ArpKey)));
         Assert.False(File.Exists(Path.Combine(home, RunValue)));
