@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
-using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -29,7 +27,7 @@ internal static class Program
 
     private static int Main(string[] args)
     {
-        try { Console.OutputEncoding = System.Text.Encoding.UTF8; } catch { }
+        try { Console.OutputEncoding = Encoding.UTF8; } catch { }
         bool silent = args.Any(x => x.Equals("--silent", StringComparison.OrdinalIgnoreCase));
         bool uninstall = args.Any(x => x.Equals("--uninstall", StringComparison.OrdinalIgnoreCase));
         bool force = args.Any(x => x.Equals("--force", StringComparison.OrdinalIgnoreCase));
@@ -264,7 +262,7 @@ internal static class Program
         if (info.Size > 0 && len != info.Size) throw new IOException($"下载不完整：{len} / {info.Size} 字节");
         if (!string.IsNullOrWhiteSpace(info.Md5))
         {
-            string actual = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(File.ReadAllBytes(dest + ".part"))).ToLowerInvariant();
+            string actual = Convert.ToHexString(MD5.HashData(File.ReadAllBytes(dest + ".part"))).ToLowerInvariant();
             if (!string.Equals(actual, info.Md5.Trim(), StringComparison.OrdinalIgnoreCase)) throw new IOException($"MD5 校验失败（{actual}）");
             Line("   MD5 校验通过");
         }
