@@ -293,6 +293,5 @@ internal static class Program
         public string Url { get; set; } = "";
         public string Md5 { get; set; } = "";
         private string note = "";
-        public ManifestInfo() { }
     }
 }
