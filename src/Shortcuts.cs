@@ -41,8 +41,8 @@ internal static class Shortcuts
         // Nothing reaches disk until Save, so every property must be set before this call.
         linkType.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null);
 
-        // This local function captures link and linkType, which is why the calls above its
-        // declaration can use it.
+        // A local function can be called above its declaration; this one uses the method's link
+        // and linkType.
         void Set(string prop, object value)
             => linkType.InvokeMember(prop, System.Reflection.BindingFlags.SetProperty, null, link, new[] { value });
     }
